@@ -58,7 +58,7 @@ namespace IxvaZo.Tests
             lock (_lines) return _lines.Where(l => l.StartsWith(prefix)).ToArray();
         }
 
-        // The first line with the prefix, waiting up to 30 s for it; the backend keeps the
+        // The one line with the prefix, waiting up to 30 s for it; the backend keeps the
         // launcher's output open, so no test waits for that output to close.
         private string WaitFor(string prefix)
         {
