@@ -214,10 +214,10 @@ namespace IxvaZo
             menu.Items.Add("Open DYNAMO ANIMUS", null, (s,e) => {
                 // Handlers run on the UI thread, so a backend restart here can block the tray for
                 // about 90 s.
-                if (EnsureBackendRunning(baseDir)) OpenAppWindow("http://127.0.0.1:7860", 1640, 980);
+                if (EnsureBackendRunning(baseDir)) OpenAppWindow($"http://127.0.0.1:{StudioPort}", 1640, 980);
             });
             menu.Items.Add("Pricing & Dynamo Aegis™ Vault", null, (s,e) => {
-                if (EnsureBackendRunning(baseDir)) OpenAppWindow("http://127.0.0.1:7860/?modal=aegis", 1640, 980);
+                if (EnsureBackendRunning(baseDir)) OpenAppWindow($"http://127.0.0.1:{StudioPort}/?modal=aegis", 1640, 980);
             });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Release Idle GPU VRAM", null, (s,e) => {
@@ -254,7 +254,7 @@ namespace IxvaZo
             };
 
             tray.DoubleClick += (s, e) => {
-                if (EnsureBackendRunning(baseDir)) OpenAppWindow("http://127.0.0.1:7860", 1640, 980);
+                if (EnsureBackendRunning(baseDir)) OpenAppWindow($"http://127.0.0.1:{StudioPort}", 1640, 980);
             };
 
             // The message loop runs without a form until Application.Exit. Hiding the icon
