@@ -46,7 +46,7 @@ namespace IxvaZo
 
             if (File.Exists(localVenv)) return localVenv;
 
-            // Check config.json for data_root
+            // Check studio_config.json for data_root
             string configFile = Path.Combine(baseDir, "studio_config.json");
             if (File.Exists(configFile))
             {
